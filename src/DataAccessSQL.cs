@@ -24,7 +24,7 @@ namespace LicenseManager
         }
 
         public string ConnectionString() {
-            string connectionString = null;
+            string connectionString = POSDBConnection;
             return connectionString;
         }
 
