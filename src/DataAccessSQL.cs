@@ -37,8 +37,7 @@ namespace LicenseManager
 
         public byte[] HexStringToByteArray(string hexString)
         {
-            ulong val = ulong.Parse(hexString, System.Globalization.NumberStyles.AllowHexSpecifier);
-            byte[] barr = BitConverter.GetBytes(val);
+            byte[] barr = Convert.FromHexString(hexString.Length % 2 == 0 ? hexString : "0" + hexString);
             return (barr);
         }
         
@@ -145,18 +144,20 @@ namespace LicenseManager
         {
             string connectionString = POSDBConnection;
             SqlCommand cmd = null;
-            SqlConnection conn = new SqlConnection(POSDBConnection);
+            using SqlConnection conn = new SqlConnection(POSDBConnection);
             conn.Open();
-            cmd = new SqlCommand("Delete from LICSSetting", conn);
+            SqlTransaction tran = conn.BeginTransaction();
+            cmd = new SqlCommand("Delete from LICSSetting", conn, tran);
             cmd.ExecuteNonQuery();
             string insertQuery = "Insert into LICSSetting values(@machineName,@port,@domain,@domainUserName,@domainUserPassword)";
-            cmd = new SqlCommand(insertQuery, conn);
+            cmd = new SqlCommand(insertQuery, conn, tran);
             cmd.Parameters.AddWithValue("@machineName", machineName ?? string.Empty);
             cmd.Parameters.AddWithValue("@port", port ?? string.Empty);
             cmd.Parameters.AddWithValue("@domain", domain ?? string.Empty);
             cmd.Parameters.AddWithValue("@domainUserName", domainUserName ?? string.Empty);
             cmd.Parameters.AddWithValue("@domainUserPassword", domainUserPassword ?? string.Empty);
             cmd.ExecuteNonQuery();
+            tran.Commit();
             conn.Close();
         }
     }

@@ -84,6 +84,12 @@ class Handler(socketserver.StreamRequestHandler):
                     values.append((name.lstrip('@'), None if size == 0xFFFF else d[p:p + size].decode('utf-16-le')))
                     p += size % 0xFFFF
                 self.send(run(values[0][1], dict(values[2:])))
+            elif kind == 0x0E:  # transaction manager: 5 begin, 7 commit, 8 rollback
+                t = d[struct.unpack('<I', d[:4])[0]]
+                with lock:
+                    db.execute({5: 'BEGIN', 7: 'COMMIT', 8: 'ROLLBACK'}[t])
+                env = b'\x08\x08' + bytes(7) + b'\x01\x00' if t == 5 else bytes([t + 2, 0, 8]) + bytes(7) + b'\x01'
+                self.send(struct.pack('<BH', 0xE3, len(env)) + env + done(0))
 
 
 for f in sys.argv[2:]:

@@ -75,6 +75,8 @@ public class DataAccessSQLTests : System.IDisposable
     public void HexConversions()
     {
         Assert.Equal("01AB", DataAccessSQL.byteArrayToHex(new byte[] { 1, 171 }));
-        Assert.Equal(new byte[] { 171, 1, 0, 0, 0, 0, 0, 0 }, data.HexStringToByteArray("1AB"));
+        var bytes = new byte[] { 1, 171, 2, 3, 4, 5, 6, 7, 8, 9 };
+        Assert.Equal(bytes, data.HexStringToByteArray(DataAccessSQL.byteArrayToHex(bytes)));
+        Assert.Equal(new byte[] { 1, 171 }, data.HexStringToByteArray("1AB"));
     }
 }
