@@ -24,8 +24,7 @@ namespace LicenseManager
         }
 
         public string ConnectionString() {
-            string connectionString = POSDBConnection;
-            return connectionString;
+            return POSDBConnection;
         }
 
         public static string byteArrayToHex(byte[] ba)
@@ -37,8 +36,7 @@ namespace LicenseManager
 
         public byte[] HexStringToByteArray(string hexString)
         {
-            byte[] barr = Convert.FromHexString(hexString.Length % 2 == 0 ? hexString : "0" + hexString);
-            return (barr);
+            return Convert.FromHexString(hexString.Length % 2 == 0 ? hexString : "0" + hexString);
         }
         
         public DataSet GetLicenseData()
@@ -142,7 +140,6 @@ namespace LicenseManager
 
         public void UpdateServiceConfigurations(string machineName, string port, string domain, string domainUserName, string domainUserPassword)
         {
-            string connectionString = POSDBConnection;
             SqlCommand cmd = null;
             using SqlConnection conn = new SqlConnection(POSDBConnection);
             conn.Open();
