@@ -132,10 +132,6 @@ namespace LicenseManager
             {
                 return null;
             }
-            finally
-            {
-                
-            }
         }
 
         public void UpdateServiceConfigurations(string machineName, string port, string domain, string domainUserName, string domainUserPassword)
