@@ -60,7 +60,7 @@ namespace LicenseManager
 
         public string GetStoreDataSyncMode()
         {
-            string require = string.Empty;
+            string dataSyncMode = string.Empty;
             string connectionString = POSDBConnection;
             SqlDataAdapter adapterObj;
             DataSet dataSet = new DataSet();
@@ -69,9 +69,9 @@ namespace LicenseManager
             adapterObj.Fill(dataSet);
             adapterObj.Dispose();
             if (dataSet.Tables[0].Rows.Count > 0)
-                require = Convert.ToString(dataSet.Tables[0].Rows[0]["DATASYNCMODE"]);
+                dataSyncMode = Convert.ToString(dataSet.Tables[0].Rows[0]["DATASYNCMODE"]);
             dataSet.Dispose();
-            return require;
+            return dataSyncMode;
         }
 
 
