@@ -12,7 +12,6 @@ namespace LicenseManager
 {
     public class DataAccessSQL
     {
-        SqlConnectionStringBuilder builder;
         private string POSDBConnection;
         System.Configuration.Configuration config;
         public DataAccessSQL()
